@@ -51,7 +51,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
             {
                 // Fallback for a user whose Id is a contact id rather than a login id.
                 contact = await db.Contact
-                .Where(a => a.IDContact.Equals(user.Id))
+                .Where(a => a.IDContact.ToString().Equals(user.Id))
                 .FirstOrDefaultAsync(cancellationToken);
             }
             if (contact != null) { 
@@ -85,7 +85,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
             if(contact == null)
             {
                 contact = await db.Contact
-                .Where(a => a.IDContact.Equals(user.Id))
+                .Where(a => a.IDContact.ToString().Equals(user.Id))
                 .FirstOrDefaultAsync(cancellationToken);
             }
             if (contact != null)
@@ -168,7 +168,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
             if (contact == null)
             {
                 contact = await db.Contact
-                .Where(a => a.IDContact.Equals(user.Id))
+                .Where(a => a.IDContact.ToString().Equals(user.Id))
                 .FirstOrDefaultAsync(cancellationToken);
             }
             if (contact != null) { 
