@@ -152,23 +152,29 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 							CancellationToken cancellationToken)
 		{
 			// Get the list of users for the selected role
-			return await base.db.Set<TRole>()
+			return await db.AspNetGroups
 				.Where(
 					role => role.Name != null
 					&& role.Name.Equals(roleName)
 				)
 				.Join(
-					base.db.Set<IdentityUserRole<string>>(),
+					db.ContactRoleGroups,
 					role => role.Id,
-					userRole => userRole.RoleId,
+					userRole => userRole.AspNetGroupsID,
 					(role, userRole) => userRole
 				)
 				.Join(
+					db.Contact,
+					userRole => userRole.ContactID,
+					contact => contact.IDContact,
+					(userRole, contact) => contact
+				)
+				.Join(
 					base.db.Set<TUser>(),
-					x => x.UserId,
+					x => x.UserID,
 					user => user.Id,
 					(x, user) => user
-				).ToListAsync(cancellationToken);
+				).Distinct().ToListAsync(cancellationToken);
 		}
 
         /// <summary>
