@@ -64,7 +64,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 			if (userContact == null)
 			{
 				userContact = await db.Contact.FirstOrDefaultAsync(
-											a => a.IDContact.Equals(user.Id),
+											a => a.IDContact.ToString().Equals(user.Id),
 											cancellationToken);
 			}
 
@@ -117,7 +117,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 			if (userContact == null)
 			{
 				userContact = await db.Contact.FirstOrDefaultAsync(
-											a => a.IDContact.Equals(user.Id),
+											a => a.IDContact.ToString().Equals(user.Id),
 											cancellationToken);
 			}
 
@@ -193,7 +193,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 			var isInRole = await db.Contact
 										.Where(a => (a.UserID != null
 										&& a.UserID.Equals(user.Id))
-										|| a.IDContact.Equals(user.Id))
+										|| a.IDContact.ToString().Equals(user.Id))
 										.Join(
 											db.ContactRoleGroups,
 											contact => contact.IDContact,
@@ -229,7 +229,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 			if (userContact == null)
 			{
 				userContact = await db.Contact.FirstOrDefaultAsync(
-											a => a.IDContact.Equals(user.Id),
+											a => a.IDContact.ToString().Equals(user.Id),
 											cancellationToken);
 			}
 
