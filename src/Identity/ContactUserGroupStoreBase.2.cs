@@ -138,7 +138,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 														.Where(h => h.crg.ContactID.Equals(userContact.IDContact))
 														.Select(h => h.g.Name)
 														.Distinct()
-														.ToListAsync();
+														.ToListAsync(cancellationToken);
 			return roles;
 		}
 

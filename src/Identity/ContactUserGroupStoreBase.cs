@@ -97,7 +97,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
                     .Where(a => a.crg.ContactID.Equals(contact.IDContact))
                     .Select(a => a.g.Name)
                     .Distinct()
-                    .ToListAsync();
+                    .ToListAsync(cancellationToken);
             }
             // Returned when neither lookup finds a contact.
             return new List<string>();
@@ -128,7 +128,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
                     Email = a.c.EmailAddress
                 })
                 .Distinct()
-                .ToListAsync()).Cast<TUser>().ToList();
+                .ToListAsync(cancellationToken)).Cast<TUser>().ToList();
         }
 
 
@@ -154,7 +154,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
                     a.g.Name == roleName &&
                     a.u.Id.Equals(user.Id)
                 )
-                .Select(a => a.g).AnyAsync();
+                .Select(a => a.g).AnyAsync(cancellationToken);
         }
 
         public override async Task RemoveFromRoleAsync(
