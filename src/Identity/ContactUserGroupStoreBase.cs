@@ -63,13 +63,13 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
                 {
                     // The lookup for an existing link keeps adding idempotent: a second call for
                     // the same contact and group saves nothing new.
-                    var x = await db.ContactRoleGroups.Where(crg=>crg.ContactID.Equals(contact.IDContact) && crg.AspNetGroupsID.Equals(group.Id)).FirstOrDefaultAsync(cancellationToken);
-                    if (x == null)
+                    var existRelation = await db.ContactRoleGroups.Where(crg=>crg.ContactID.Equals(contact.IDContact) && crg.AspNetGroupsID.Equals(group.Id)).FirstOrDefaultAsync(cancellationToken);
+                    if (existRelation == null)
                     {
-                        x = db.ContactRoleGroups.New();
-                        x.ContactID = contact.IDContact;
-                        x.AspNetGroupsID = group.Id;
-                        db.ContactRoleGroups.Add(x);
+                        existRelation = db.ContactRoleGroups.New();
+                        existRelation.ContactID = contact.IDContact;
+                        existRelation.AspNetGroupsID = group.Id;
+                        db.ContactRoleGroups.Add(existRelation);
                         // The change is saved at once, per call.
                         await db.SaveChangesAsync(cancellationToken);
                     }
@@ -111,7 +111,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
             // new TUser objects with only Id and Email set: for example, contact 42 in group
             // "Admin" comes back with Id "42" and the contact's email, not as the stored Users
             // row.
-            return (await db.Contact
+            return await db.Contact
                 .Join(db.ContactRoleGroups, c => c.IDContact, crg => crg.ContactID, (c, crg) => new { c, crg })
                 .Join(
                     base.db.AspNetGroups,
@@ -128,7 +128,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
                     Email = a.c.EmailAddress
                 })
                 .Distinct()
-                .ToListAsync(cancellationToken)).Cast<TUser>().ToList();
+                .ToListAsync(cancellationToken);
         }
 
 
@@ -178,10 +178,10 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
                 if(group != null){
                     // Finds the single link for this contact and group. A missing contact, group
                     // or link leaves the data untouched.
-                    var x = await db.ContactRoleGroups.Where(crg=>crg.ContactID.Equals(contact.IDContact) && crg.AspNetGroupsID.Equals(group.Id)).FirstOrDefaultAsync(cancellationToken);
-                    if (x != null) // exite ya la variable
+                    var existRelation = await db.ContactRoleGroups.Where(crg=>crg.ContactID.Equals(contact.IDContact) && crg.AspNetGroupsID.Equals(group.Id)).FirstOrDefaultAsync(cancellationToken);
+                    if (existRelation != null) // exite ya la variable
                     {
-                        db.ContactRoleGroups.Remove(x);
+                        db.ContactRoleGroups.Remove(existRelation);
                         await db.SaveChangesAsync(cancellationToken);
                     }
                 }
