@@ -25,7 +25,7 @@ public class BaseAspNetUserGroupsLogic<TKey, TUser> : IContactRoleLogic<TKey, st
    /// row.
    /// </summary>
    public virtual IQueryable<IContactGroup<TKey, string>> GetGroupsQuery() {
-      var r = db.AspNetUserGroups.Join(db.AspNetGroups,
+      return db.AspNetUserGroups.Join(db.AspNetGroups,
                                        a => a.GroupId,
                                        b => b.Id,
                                        (a, b) => new { a, b })
@@ -37,7 +37,6 @@ public class BaseAspNetUserGroupsLogic<TKey, TUser> : IContactRoleLogic<TKey, st
                          AspNetGroupsID = x.b.Id,
                          GroupName = x.b.Name
                       });
-      return r;
    }
 
    public virtual async Task<List<string>> GetGroupIds(IContact<TKey> contact) {
@@ -48,11 +47,10 @@ public class BaseAspNetUserGroupsLogic<TKey, TUser> : IContactRoleLogic<TKey, st
          return new();
       }
 
-      var roles = await db.AspNetUserGroups
+      return await db.AspNetUserGroups
                           .Where(a => a.UserId.Equals(contact.UserID))
                           .Select(a => a.GroupId)
                           .ToListAsync();
-      return roles;
    }
 
    public virtual async Task<SaveRolesResult> SaveGroups(IContact<TKey> contact, List<string> GroupIds) {
@@ -80,11 +78,11 @@ public class BaseAspNetUserGroupsLogic<TKey, TUser> : IContactRoleLogic<TKey, st
 
       db.AspNetUserGroups.RemoveRange(deleted);
 
-      foreach (var group in added) {
-         var crg = db.AspNetUserGroups.New();
-         crg.UserId = contact.UserID;
-         crg.GroupId = group;
-         db.AspNetUserGroups.Add(crg);
+      foreach (var groupId in added) {
+         var userGroup = db.AspNetUserGroups.New();
+         userGroup.UserId = contact.UserID;
+         userGroup.GroupId = groupId;
+         db.AspNetUserGroups.Add(userGroup);
       }
 
       // Removals and additions are written in one SaveChangesAsync call, so either all changes

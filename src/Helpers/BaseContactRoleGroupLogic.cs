@@ -59,12 +59,10 @@ where TUser : IdentityUser<string>, new()
 
         // Returns one entry per membership row. An empty list means the contact belongs to no
         // group.
-        List<string> roleIds = await this.db.ContactRoleGroups
+        return await this.db.ContactRoleGroups
         .Where(a => a.ContactID.Equals(contact.IDContact))
         .Select(a => a.AspNetGroupsID)
         .ToListAsync();
-
-        return roleIds;
     }
 
     public virtual async Task<SaveRolesResult> SaveGroups(
@@ -109,9 +107,7 @@ where TUser : IdentityUser<string>, new()
         // propagates, so Succeeded is only set to true after the save has finished.
         await this.db.SaveChangesAsync();
 
-        var result = new SaveRolesResult();
-        result.Succeeded = true;
-        return result;
+        return new SaveRolesResult { Succeeded = true };
     }
 
 
