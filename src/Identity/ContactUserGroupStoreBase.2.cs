@@ -130,7 +130,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 
 			// Distinct keeps one entry per group name, even if several link rows point to groups
 			// with the same name.
-			var roles =  await db.ContactRoleGroups.Join(
+			return await db.ContactRoleGroups.Join(
 											db.AspNetGroups,
 											crg => crg.AspNetGroupsID,
 											g => g.Id,
@@ -139,7 +139,6 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 														.Select(h => h.g.Name)
 														.Distinct()
 														.ToListAsync(cancellationToken);
-			return roles;
 		}
 
 		/// <summary>
@@ -190,7 +189,7 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 			// Both ways of matching a contact are combined in a single OR filter here. A user who
 			// matches one contact by UserID and another by IDContact is therefore a member if
 			// either contact holds the group.
-			var isInRole = await db.Contact
+			return await db.Contact
 										.Where(a => (a.UserID != null
 										&& a.UserID.Equals(user.Id))
 										|| a.IDContact.ToString().Equals(user.Id))
@@ -206,8 +205,6 @@ namespace Talrenia.AspNetCore.Security.ContactGroups.Identity
 											(crg, g) => g)
 										.AnyAsync(g => g.Name == roleName,
 													cancellationToken);
-
-			return isInRole;
 		}
 
 		/// <summary>
