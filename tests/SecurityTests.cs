@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests;
 
-public class JobTests : IDisposable
+public class SecurityTests : IDisposable
 {
     private readonly ServiceProvider services = ExampleDbContext.Services();
     private readonly ExampleDbContext db;
@@ -17,7 +17,7 @@ public class JobTests : IDisposable
     private readonly Contact anaContact = new() { IDContact = 1, UserID = "u-ana", EmailAddress = "ana@example.com" };
     private readonly Contact boContact = new() { IDContact = 2, EmailAddress = "bo@example.com" };
 
-    public JobTests()
+    public SecurityTests()
     {
         db = services.GetRequiredService<ExampleDbContext>();
         users = services.GetRequiredService<UserManager<IdentityUser>>();
