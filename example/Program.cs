@@ -16,23 +16,23 @@ db.Contact.AddRange(ana_contact, bo_contact);
 db.AspNetGroups.AddRange(new AspNetGroup { Id = "g-admin", Name = "Admin" }, new AspNetGroup { Id = "g-sales", Name = "Sales" });
 await db.SaveChangesAsync();
 
-Console.WriteLine($"J1 add ana to Admin: {(await users.AddToRoleAsync(ana, "Admin")).Succeeded}");
-Console.WriteLine($"J3 ana's roles: {string.Join(", ", await users.GetRolesAsync(ana))}");
-Console.WriteLine($"J4 ana in Admin: {await users.IsInRoleAsync(ana, "Admin")}");
+Console.WriteLine($"add ana to Admin: {(await users.AddToRoleAsync(ana, "Admin")).Succeeded}");
+Console.WriteLine($"ana's roles: {string.Join(", ", await users.GetRolesAsync(ana))}");
+Console.WriteLine($"ana in Admin: {await users.IsInRoleAsync(ana, "Admin")}");
 foreach (var u in await users.GetUsersInRoleAsync("Admin"))
-    Console.WriteLine($"J5 in Admin: Id={u.Id} Email={u.Email}");
-Console.WriteLine($"J2 remove ana from Admin: {(await users.RemoveFromRoleAsync(ana, "Admin")).Succeeded}, roles now: [{string.Join(", ", await users.GetRolesAsync(ana))}]");
+    Console.WriteLine($"in Admin: Id={u.Id} Email={u.Email}");
+Console.WriteLine($"remove ana from Admin: {(await users.RemoveFromRoleAsync(ana, "Admin")).Succeeded}, roles now: [{string.Join(", ", await users.GetRolesAsync(ana))}]");
 
 var contactGroups = new BaseContactRoleGroupLogic<int, IdentityUser>(db, users);
 await contactGroups.SaveGroups(bo_contact, ["g-sales", "g-admin"]);
-Console.WriteLine($"J6 bo's group ids: {string.Join(", ", await contactGroups.GetGroupIds(bo_contact))}");
+Console.WriteLine($"bo's group ids: {string.Join(", ", await contactGroups.GetGroupIds(bo_contact))}");
 foreach (var g in await contactGroups.GetGroupsQuery().ToListAsync())
-    Console.WriteLine($"J6 contact {g.ContactID} in {g.GroupName}");
+    Console.WriteLine($"contact {g.ContactID} in {g.GroupName}");
 
 var userGroups = new BaseAspNetUserGroupsLogic<int, IdentityUser>(db, users);
 await userGroups.SaveGroups(ana_contact, ["g-sales"]);
-Console.WriteLine($"J7 ana's group ids: {string.Join(", ", await userGroups.GetGroupIds(ana_contact))}; bo's: [{string.Join(", ", await userGroups.GetGroupIds(bo_contact))}]");
+Console.WriteLine($"ana's group ids: {string.Join(", ", await userGroups.GetGroupIds(ana_contact))}; bo's: [{string.Join(", ", await userGroups.GetGroupIds(bo_contact))}]");
 foreach (var g in await userGroups.GetGroupsQuery().ToListAsync())
-    Console.WriteLine($"J7 contact {g.ContactID} in {g.GroupName}");
+    Console.WriteLine($"contact {g.ContactID} in {g.GroupName}");
 try { await userGroups.SaveGroups(bo_contact, ["g-sales"]); }
-catch (InvalidOperationException e) { Console.WriteLine($"J7 save for bo: {e.Message}"); }
+catch (InvalidOperationException e) { Console.WriteLine($"save for bo: {e.Message}"); }
