@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Talrenia.AspNetCore.Security.ContactGroups.Helpers;
+using Talrenia.Company.Helpers;
 using Xunit;
 
 namespace Tests;
@@ -75,25 +76,22 @@ public class SecurityTests : IDisposable
         Assert.Equal(("1", "ana@example.com"), (found.Id, found.Email));
     }
 
-    [Fact]
-    public async Task ContactRoleGroupLogicKeepsTheSelection()
+    // Both logic classes keep the same selection for a contact, each in its own link table.
+    private static async Task KeepsTheSelection(IContactRoleLogic<int, string> logic, Contact contact)
     {
-        var logic = new BaseContactRoleGroupLogic<int, IdentityUser>(db, users);
-        await logic.SaveGroups(boContact, ["g-admin", "g-sales"]);
-        Assert.True((await logic.SaveGroups(boContact, ["g-sales", "g-hr"])).Succeeded);
-        Assert.Equal(["g-hr", "g-sales"], (await logic.GetGroupIds(boContact)).Order());
-        Assert.Equal(["HR", "Sales"], logic.GetGroupsQuery().Where(g => g.ContactID == 2).Select(g => g.GroupName).AsEnumerable().Order());
+        await logic.SaveGroups(contact, ["g-admin", "g-sales"]);
+        Assert.True((await logic.SaveGroups(contact, ["g-sales", "g-hr"])).Succeeded);
+        Assert.Equal(["g-hr", "g-sales"], (await logic.GetGroupIds(contact)).Order());
+        Assert.Equal(["HR", "Sales"], logic.GetGroupsQuery().Where(g => g.ContactID == contact.IDContact).Select(g => g.GroupName).AsEnumerable().Order());
     }
 
     [Fact]
-    public async Task AspNetUserGroupsLogicKeepsTheSelectionThroughUserId()
-    {
-        var logic = new BaseAspNetUserGroupsLogic<int, IdentityUser>(db, users);
-        await logic.SaveGroups(anaContact, ["g-admin", "g-sales"]);
-        Assert.True((await logic.SaveGroups(anaContact, ["g-sales", "g-hr"])).Succeeded);
-        Assert.Equal(["g-hr", "g-sales"], (await logic.GetGroupIds(anaContact)).Order());
-        Assert.Equal(["HR", "Sales"], logic.GetGroupsQuery().Where(g => g.ContactID == 1).Select(g => g.GroupName).AsEnumerable().Order());
-    }
+    public Task ContactRoleGroupLogicKeepsTheSelection() =>
+        KeepsTheSelection(new BaseContactRoleGroupLogic<int, IdentityUser>(db, users), boContact);
+
+    [Fact]
+    public Task AspNetUserGroupsLogicKeepsTheSelectionThroughUserId() =>
+        KeepsTheSelection(new BaseAspNetUserGroupsLogic<int, IdentityUser>(db, users), anaContact);
 
     [Fact]
     public async Task AspNetUserGroupsLogicNeedsAUserId()
